@@ -230,7 +230,7 @@ namespace Alive_Idea_Desktop
             {
                 helper = new WindowInteropHelper(this);
                 // Flag 0 requests notifications for this session only.
-                WTSRegisterSessionNotification(helper.Handle.ToInt32(), 0);
+                WTSRegisterSessionNotification(helper.EnsureHandle().ToInt32(), 0);
 
                 // The wallpaper images live as embedded resources in ImgRes.dll next to the
                 // executable. If it is missing, the rest of Init is skipped by the catch.
