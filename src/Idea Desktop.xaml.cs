@@ -73,7 +73,7 @@ namespace Alive_Idea_Desktop
         private static extern int SystemParametersInfo(int uAction, int uParam, string lpvParam, int fuWinIni);
 
         [DllImport("WtsApi32.dll")]
-        internal static extern bool WTSRegisterSessionNotification(long hWnd, long dwFlags);
+        internal static extern bool WTSRegisterSessionNotification(IntPtr hWnd, int dwFlags);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
         private static extern int GetTimeZoneInformation(out TimeZoneInformation lpTimeZoneInformation);
@@ -230,7 +230,7 @@ namespace Alive_Idea_Desktop
             {
                 helper = new WindowInteropHelper(this);
                 // Flag 0 requests notifications for this session only.
-                WTSRegisterSessionNotification(helper.EnsureHandle().ToInt32(), 0);
+                WTSRegisterSessionNotification(helper.EnsureHandle(), 0);
 
                 // The wallpaper images live as embedded resources in ImgRes.dll next to the
                 // executable. If it is missing, the rest of Init is skipped by the catch.
@@ -429,10 +429,11 @@ namespace Alive_Idea_Desktop
 
                 // The bitmap must be written before setWallPaper points the desktop at it;
                 // otherwise the previous hour's picture would be applied.
-                ImageSave();
+                if (!ImageSave())
+                    return;
                 setWallPaper();
-                // hour is updated only after a successful refresh. If an exception occurs, the
-                // mismatch remains and the next second's tick retries.
+                // hour is updated only after a successful refresh. If the bitmap is not saved or an
+                // exception occurs, the mismatch remains and the next second's tick retries.
                 hour = DateTime.Now.Hour;
                     
             }
@@ -477,7 +478,7 @@ namespace Alive_Idea_Desktop
         /// <summary>
         /// 儲存 Bitmap
         /// </summary>
-        private void ImageSave()
+        private bool ImageSave()
         {
             try
             {
@@ -508,10 +509,11 @@ namespace Alive_Idea_Desktop
                 // never has to change.
                 bitmap1.Save(saveNewWallpaperPath, System.Drawing.Imaging.ImageFormat.Bmp);
                 bitmap1.Dispose();
-
+                return true;
             }
             catch (Exception e)
             {
+                return false;
             }
         }
 
