@@ -510,6 +510,7 @@ namespace Alive_Idea_Desktop
                 bitmap1.Save(saveNewWallpaperPath, System.Drawing.Imaging.ImageFormat.Bmp);
                 bitmap1.Dispose();
                 return true;
+
             }
             catch (Exception e)
             {
