@@ -81,7 +81,7 @@ namespace Alive_Idea_Desktop
         public static TimeZoneInformation GetTimeZone()
         {
             TimeZoneInformation localTZ;
-            int result = GetTimeZoneInformation(out localTZ);
+            GetTimeZoneInformation(out localTZ);
             return localTZ;
 
         }
@@ -122,10 +122,8 @@ namespace Alive_Idea_Desktop
                 ManagementObjectSearcher Searcher = new ManagementObjectSearcher(Scope, Query);
                 ManagementObjectCollection queryCollection = Searcher.Get();
                 int i = 0;
-                string xxx = string.Empty;
                 foreach (ManagementObject m in queryCollection)
                 {
-                    string pname = Process.GetCurrentProcess().ProcessName;
                     // Matching is by executable file name only, case-insensitive. A renamed copy
                     // of the program is not counted.
                     if (m["Name"].ToString() .ToLower()== System.Windows.Forms.Application.ExecutablePath.Substring(System.Windows.Forms.Application.ExecutablePath.LastIndexOf("\\") + 1).ToLower())
@@ -133,7 +131,7 @@ namespace Alive_Idea_Desktop
                         String[] OwnerInfo = new string[2];
                         // GetOwner fills the array in place. Element 0 is the user name and
                         // element 1 is the domain.
-                        m.InvokeMethod("GetOwner", (object[])OwnerInfo);
+                        m.InvokeMethod("GetOwner", OwnerInfo);
                         string user = OwnerInfo[0];
 
                         if (name == user)
