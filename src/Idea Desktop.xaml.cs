@@ -92,12 +92,12 @@ namespace Alive_Idea_Desktop
         private DispatcherTimer timerSysTime = new DispatcherTimer();
         private DispatcherTimer timerInspectRegedit = new DispatcherTimer();
         public const int WM_TIMECHANGE = 0x001E;
-        public const int WT_SessionChange = 0x02B1;
+        public const int WM_WTSSESSION_CHANGE = 0x02B1;
         private string saveNewWallpaperPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Alive Idea Desktop\\AliveIdeaDesktop.bmp";
         private int bias = 0;
         private bool willRestart = false;
         private System.Reflection.Assembly assembly;
-        private ResourceManager rmManagerQ;
+        private ResourceManager resourceManager;
         private WindowInteropHelper helper;
 
 
@@ -191,7 +191,7 @@ namespace Alive_Idea_Desktop
 
                 // 0x02B1 is the WTS session-change message (for example, unlock or reconnect). The
                 // wallpaper is reapplied only while the config says the program is active.
-                if (msg == WT_SessionChange)
+                if (msg == WM_WTSSESSION_CHANGE)
                 {
                     ImageSave();
 
