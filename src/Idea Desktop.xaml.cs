@@ -350,7 +350,7 @@ namespace Alive_Idea_Desktop
                 // The check runs every second. The hour-mismatch clause catches a missed :00:00
                 // tick and clock jumps; after replaceWallpaper updates hour, it stops firing until
                 // the next hour.
-                if (DateTime.Now.Minute.ToString() == "0" && DateTime.Now.Second.ToString() == "0" || DateTime.Now.Hour.ToString() != hour.ToString()) 
+                if (DateTime.Now.Minute == 0 && DateTime.Now.Second == 0 || DateTime.Now.Hour != hour)
                     replaceWallpaper();
             }
             catch (Exception ex)
@@ -367,7 +367,7 @@ namespace Alive_Idea_Desktop
             {
                 // The bitmap is refreshed on the exact :00:00 tick even while paused, so the file
                 // is current when the user switches back to it.
-                if (DateTime.Now.Minute.ToString() == "0" && DateTime.Now.Second.ToString() == "0")
+                if (DateTime.Now.Minute == 0 && DateTime.Now.Second == 0)
                 {
                     //每小時創立新的圖片
                     ImageSave();
